@@ -111,4 +111,56 @@ namespace EmpanelmentDempanelment
     {
         public List<DownloadResponse> DownloadResponse { get; set; }
     }
+
+    public class OmnidocssearchdReq
+    {
+        public Metadata Metadata { get; set; }
+        public List<SearchRequest> SearchRequest { get; set; }
+        public string SourceSystemName { get; set; }
+        public string SearchOperator { get; set; }
+    }
+
+    public class Sender
+    {
+        public string LogicalID { get; set; }
+        public string TaskID { get; set; }
+        public string ReferenceID { get; set; }
+        public string CreationDateTime { get; set; }
+        public string TODID { get; set; }
+    }
+
+    public class SearchRequest
+    {
+        public string CategoryID { get; set; }
+        public string DocumentID { get; set; }
+        public string ReferenceID { get; set; }
+        public string FileName { get; set; }
+        public string Description { get; set; }
+        public List<DataClassParam> DataClassParam { get; set; }
+    }
+
+    public class OmnidocsRes
+    {
+        public List<SearchResponse> SearchResponse { get; set; }
+    }
+
+    public class SearchResponse
+    {
+        public List<Error> Error { get; set; }
+        public string OmniDocImageIndex { get; set; }
+        public string FileName { get; set; }
+    }
+
+    public class DownloadRequest
+    {
+        public string GlobalId { get; set; }
+        public string OmniDocImageIndex { get; set; }
+        public string FileName { get; set; }
+    }
+
+    public class DownloadResponse
+    {
+        public string FileName { get; set; }
+        public string ByteArray { get; set; }
+    }
 }

@@ -115,11 +115,11 @@ namespace EmpanelmentDempanelment
                     {
                         if (!string.IsNullOrEmpty(attribute.value))
                         {
-                            empdempres.mediBuddyReference = attribute.value;
+                            empdempres.prineNiaReference = attribute.value;
                         }
                         else
                         {
-                            empdempres.mediBuddyReference = "";
+                            empdempres.prineNiaReference = "";
                         }
                     }
                     if (attribute.name.Equals("Total Final Payable Amount"))
