@@ -50,7 +50,7 @@ namespace UpDet
             {
                 return false;
             }
-            Uri uri = message.Properties.Via ?? message.Headers.To;
+            Uri uri = message.Headers.To ?? message.Properties.Via;
             HttpContext.Current = new HttpContext(new HttpRequest("", uri.ToString(), uri.Query.TrimStart('?')), new HttpResponse(TextWriter.Null));
             return true;
         }
