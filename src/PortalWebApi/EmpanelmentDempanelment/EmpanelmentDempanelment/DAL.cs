@@ -14,7 +14,7 @@ namespace Renewaldropofflink
             command.CommandType = CommandType.StoredProcedure;
             foreach (DictionaryEntry entry in ht)
             {
-                command.Parameters.AddWithValue(entry.Key.ToString(), entry.Value ?? DBNull.Value);
+                command.Parameters.AddWithValue(entry.Key.ToString(), entry.Value);
             }
             return command;
         }
