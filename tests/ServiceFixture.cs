@@ -27,12 +27,14 @@ namespace UpDet.Tests
             start = Process.Start(Path.Combine(root, "start.sh"), Data);
             for (DateTime until = DateTime.Now.AddMinutes(5); ; Thread.Sleep(1000))
             {
+                if (DateTime.Now > until || start.HasExited)
+                    throw new TimeoutException("./start.sh did not bring the service up on http://localhost:8080");
                 try
                 {
                     if ((int)Client.GetAsync("Service1.svc").Result.StatusCode < 500)
                         break;
                 }
-                catch (AggregateException) when (DateTime.Now < until && !start.HasExited)
+                catch (AggregateException)
                 {
                 }
             }
