@@ -66,10 +66,7 @@ namespace StandIns
                         WriteMessage(stream, answer.ToArray());
                     }
                 }
-                catch (EndOfStreamException)
-                {
-                }
-                catch (IOException)
+                catch (IOException) // the client closed the connection
                 {
                 }
             }
