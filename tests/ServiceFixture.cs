@@ -24,6 +24,8 @@ namespace UpDet.Tests
             AddClaim("CL2026000202", "QR", "Probable DOA=10/12/2026", "Expected Time of Admission=8:00 AM", "Probable DOD=12/12/2026",
                 "Expected Time of Discharge=11:30 AM", "Total Final Payable Amount=30000", "Hospital Notes=" + new string('n', 5000));
             AddClaim("CL2026000303", "R", "Date of Admission=01/12/2026", "Actual Time of Admission=7:05 PM");
+            File.WriteAllText(Path.Combine(Data, "claims", "CL2026000404.json"),
+                "{\"claimDetail\":{\"pol_policy_number\":\"POL-CL2026000404\",\"claimdetailAttribute\":[],\"claimFollowUp\":[]}}");
             start = Process.Start(Path.Combine(root, "start.sh"), Data);
             for (DateTime until = DateTime.Now.AddMinutes(5); ; Thread.Sleep(1000))
             {

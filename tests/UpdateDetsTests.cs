@@ -80,6 +80,15 @@ namespace UpDet.Tests
             Assert.Equal("Claim rejected", Text(answer, "remarks"));
         }
 
+        [Fact]
+        public async Task ClaimWithNoFollowUpAnswersWithoutDecisionDate()
+        {
+            JsonElement answer = JsonDocument.Parse(await Post("CL2026000404")).RootElement;
+
+            Assert.Equal("POL-CL2026000404", Text(answer, "policyNo"));
+            Assert.Equal(JsonValueKind.Null, answer.GetProperty("decisionDate").ValueKind);
+        }
+
         [Theory]
         [InlineData("CL9999999999")]
         [InlineData("")]

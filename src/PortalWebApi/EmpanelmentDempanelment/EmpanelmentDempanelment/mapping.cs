@@ -214,8 +214,8 @@ namespace EmpanelmentDempanelment
                 }
 
                 var dates = followuptime.Select(s => DateTime.ParseExact(s, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
-                var maxDate = dates.Max();
-                string formattedMaxDate = maxDate.ToString("dd/MM/yyyy HH:mm:ss");
+                var maxDate = dates.Cast<DateTime?>().Max();
+                string formattedMaxDate = maxDate?.ToString("dd/MM/yyyy HH:mm:ss");
 
                 foreach (var claimfoolowuptime in getclaimres.claimDetail.claimFollowUp)
                 {
@@ -278,8 +278,8 @@ namespace EmpanelmentDempanelment
                 
                 empdempres.statusID = bancsDesc;
                 empdempres.statusComments = "SUCCESS";
-                empdempres.initiatedDate = maxDate.ToString("yyyy-MM-ddTHH:mm:ss");
-                empdempres.decisionDate = maxDate.ToString("yyyy-MM-ddTHH:mm:ss");
+                empdempres.initiatedDate = maxDate?.ToString("yyyy-MM-ddTHH:mm:ss");
+                empdempres.decisionDate = maxDate?.ToString("yyyy-MM-ddTHH:mm:ss");
 
                 if (!string.IsNullOrEmpty(totalpayableAmount) && (statusid == "IA" || statusid == "DA" || statusid == "RA" || statusid == "CD" || statusid == "HD" || statusid == "Z" || statusid == "I" || statusid == "RH"))
                 {
