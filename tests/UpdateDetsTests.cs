@@ -94,7 +94,7 @@ namespace UpDet.Tests
         [InlineData("")]
         public async Task UnknownClaimAnswersClaimNotFound(string claimNo)
         {
-            Assert.Equal("{\r\nresponseMessage : \"Claim Not found\"\r\n}", await Post(claimNo));
+            Assert.Equal("Claim Not found", Text(JsonDocument.Parse(await Post(claimNo)).RootElement, "responseMessage"));
         }
     }
 }

@@ -306,7 +306,7 @@ namespace EmpanelmentDempanelment
             else
             {
                 string json1 = "{\r\n" +
-                               "responseMessage : \"Claim Not found\"\r\n" +
+                               "\"responseMessage\" : \"Claim Not found\"\r\n" +
                                "}";
                 returnMessage = WebOperationContext.Current.CreateTextResponse(json1,
                               "application/json; charset=utf-8",
