@@ -37,6 +37,7 @@ namespace UpDet
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 responseXML = ex.Message;
                 return false;
             }

@@ -30,6 +30,7 @@ namespace EmpanelmentDempanelment
             }
             catch (Exception ex)
             {
+                (ex as WebException)?.Response?.Close();
                 response = ex.Message;
                 return false;
             }
