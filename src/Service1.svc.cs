@@ -46,14 +46,9 @@ namespace UpDet
     public class Service1 : IService1
     {
         
-        public System.ServiceModel.Channels.Message GetData(ReqStructure req)
+        public Message GetData(ReqStructure req)
         {
-            System.ServiceModel.Channels.Message result;
-            mapping hbmp = new mapping();
-            result = hbmp.getresponse(req);
-
-
-            return result;
+            return new mapping().getresponse(req);
         }
     }
 }
