@@ -10,15 +10,10 @@ namespace UpDet
     public class getClaimAPIRequest
     {
 
-        public bool callgetApi(string url, ref string responseXML)
+        public bool callgetApi(string url, ref string response)
         {
-
-
-
             try
             {
-                getClaimAPIRequest oRequest = new getClaimAPIRequest();
-                oRequest.MaxJsonLength = int.MaxValue;
                 var request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
                 request.ContentType = "application/json";
@@ -27,9 +22,8 @@ namespace UpDet
                 request.Proxy = null;
                 using (var webResponse = request.GetResponse())
                 {
-                    var response = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
-                    var result = response.ReadToEnd();
-                    responseXML = result;
+                    var reader = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
+                    response = reader.ReadToEnd();
                     if (webResponse != null) webResponse.Close();
                 }
                 return true;
@@ -38,13 +32,11 @@ namespace UpDet
             catch (Exception ex)
             {
                 (ex as WebException)?.Response?.Close();
-                responseXML = ex.Message;
+                response = ex.Message;
                 return false;
             }
 
         }
-
-        public int MaxJsonLength { get; set; }
     }
 
     public class ClaimdetailAttribute
