@@ -37,7 +37,6 @@ namespace EmpanelmentDempanelment
         {
             Message returnMessage;
             string url = ConfigurationManager.AppSettings["GetClaimUat"];
-            Service1 oservice1 = new Service1();
             List<string> followuptime = new List<string>();
             string statusid = string.Empty;
             string admissiondate = string.Empty;
@@ -48,8 +47,6 @@ namespace EmpanelmentDempanelment
             string expecteddischargedate = string.Empty;
             string expectedadmissiontime = string.Empty;
             string expecteddischargetime = string.Empty;
-            string finalDispatchedDate = string.Empty;
-            string cpudispatchID = string.Empty;
             string convertedDate = string.Empty;
             string claimResponse = string.Empty;
             string totalpayableAmount = string.Empty;
@@ -58,7 +55,7 @@ namespace EmpanelmentDempanelment
 
             ht.Clear();
             ht.Add("@RequestUri", HttpContext.Current.Request.Url.ToString());
-            ht.Add("@RequestMessage", json.ToString());
+            ht.Add("@RequestMessage", json);
 
             int logenrty = dAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", ht);
 
@@ -78,20 +75,19 @@ namespace EmpanelmentDempanelment
 
             ht.Clear();
             ht.Add("@Id", logenrty1);
-            ht.Add("@ResMessage", claimResponse.ToString());
+            ht.Add("@ResMessage", claimResponse);
             dAL.execute_sprc("SP_UpdateLogs", ht);
 
 
             if (!claimResponse.Contains("Claim not found"))
             {
-                var serializer = new System.Web.Script.Serialization.JavaScriptSerializer()
+                var serializer = new JavaScriptSerializer()
                 {
                     MaxJsonLength = Int32.MaxValue
-                }; getclaimres = serializer.Deserialize<getClaimRes>(claimResponse);
-                ClaimDetail claimDetail = new ClaimDetail();
-                claimDetail = getclaimres.claimDetail;
-                List<ClaimdetailAttribute> claimdetailAttribute = new List<ClaimdetailAttribute>();
-                claimdetailAttribute = claimDetail.claimdetailAttribute;
+                };
+                getclaimres = serializer.Deserialize<getClaimRes>(claimResponse);
+                ClaimDetail claimDetail = getclaimres.claimDetail;
+                List<ClaimdetailAttribute> claimdetailAttribute = claimDetail.claimdetailAttribute;
 
 
                 empdempres.payerClaimNo = claimnum;
@@ -100,7 +96,7 @@ namespace EmpanelmentDempanelment
                 if (!string.IsNullOrEmpty(claimDetail.TotalClaimedAmount))
                 {
 
-                    empdempres.claimAmt = claimDetail.TotalClaimedAmount.ToString();
+                    empdempres.claimAmt = claimDetail.TotalClaimedAmount;
                     empdempres.finalClaimedAmount = Convert.ToDouble(claimDetail.TotalClaimedAmount);
                 }
                 else
@@ -126,7 +122,7 @@ namespace EmpanelmentDempanelment
                     {
                         if (!string.IsNullOrEmpty(attribute.value))
                         {
-                            totalpayableAmount = attribute.value.ToString();
+                            totalpayableAmount = attribute.value;
                         }
                         else
                         {
@@ -137,7 +133,7 @@ namespace EmpanelmentDempanelment
                     {
                         if (!string.IsNullOrEmpty(attribute.value))
                         {
-                            empdempres.approvedAmt = Convert.ToDouble(attribute.value.ToString()).ToString();
+                            empdempres.approvedAmt = Convert.ToDouble(attribute.value).ToString();
                         }
                         else
                         {
@@ -210,7 +206,7 @@ namespace EmpanelmentDempanelment
 
                 foreach(var followup in getclaimres.claimDetail.claimFollowUp)
                 {
-                    followuptime.Add(followup.followUpTime.ToString());
+                    followuptime.Add(followup.followUpTime);
                 }
 
                 var dates = followuptime.Select(s => DateTime.ParseExact(s, "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
@@ -223,8 +219,6 @@ namespace EmpanelmentDempanelment
                     {
                          statusid = claimfoolowuptime.followUpStatusCode;
                         remark = claimfoolowuptime.followUpDescription.ToString();
-                        finalDispatchedDate = claimfoolowuptime.followUpTime.ToString();
-                        cpudispatchID = string.Empty;
                     }
                 
                 }
@@ -233,9 +227,9 @@ namespace EmpanelmentDempanelment
                 string dischargeDate = string.IsNullOrEmpty(dischargedate) ? expecteddischargedate : dischargedate;
                 string final_admission_time = string.IsNullOrEmpty(admissiontime) ? expectedadmissiontime : admissiontime;
                 string final_discharge_time = string.IsNullOrEmpty(dischargetime) ? expecteddischargetime : dischargetime;
-                var dateOfAdmission = convertDateTime(admissionDate, final_admission_time, ref convertedDate);
+                convertDateTime(admissionDate, final_admission_time, ref convertedDate);
                 empdempres.dateOfAdmission = convertedDate;
-                var dateOfDischarge = convertDateTime(dischargeDate, final_discharge_time, ref convertedDate);
+                convertDateTime(dischargeDate, final_discharge_time, ref convertedDate);
                 empdempres.dateOfDischarge = convertedDate;
               
                 dataSet = coverdetail(statusid);
@@ -246,16 +240,16 @@ namespace EmpanelmentDempanelment
 
                     if (omnidocsRes.SearchResponse[0].Error[0].Code == "0" && omnidocsRes.SearchResponse[0].Error[0].Description == "SUCCESS")
                     {
-                        empdempres.letters = new List<UpDet.Letter>();
-                        var letterres = new UpDet.Letter();
+                        empdempres.letters = new List<Letter>();
+                        var letterres = new Letter();
                         letterres.fileName = OmnidocsDownloadRes.DownloadResponse[0].FileName.ToString();
                         letterres.letterStream = OmnidocsDownloadRes.DownloadResponse[0].ByteArray.ToString();
                         empdempres.letters.Add(letterres);
                     }
                     else
                     {
-                        empdempres.letters = new List<UpDet.Letter>();
-                        var letterres = new UpDet.Letter();
+                        empdempres.letters = new List<Letter>();
+                        var letterres = new Letter();
                         letterres.fileName = "";
                         letterres.letterStream = "";
                         empdempres.letters.Add(letterres);
@@ -292,12 +286,12 @@ namespace EmpanelmentDempanelment
                 {
                     empdempres.finalApprovedAmount = 0.0;
                     empdempres.transactionAmount = 0.0;
-                    empdempres.approvedAmt = "0"; ;
+                    empdempres.approvedAmt = "0";
                 }
                 string json1 = new JavaScriptSerializer().Serialize(empdempres);
                 ht.Clear();
                 ht.Add("@Id", logenrty);
-                ht.Add("@ResMessage", json1.ToString());
+                ht.Add("@ResMessage", json1);
                 dAL.execute_sprc("SP_UpdateLogs", ht);
                 returnMessage = WebOperationContext.Current.CreateTextResponse(json1,
                                "application/json; charset=utf-8",
@@ -314,7 +308,7 @@ namespace EmpanelmentDempanelment
 
                 ht.Clear();
                 ht.Add("@Id", logenrty);
-                ht.Add("@ResMessage", json1.ToString());
+                ht.Add("@ResMessage", json1);
                 dAL.execute_sprc("SP_UpdateLogs", ht);
             }
             return returnMessage;
@@ -368,7 +362,6 @@ namespace EmpanelmentDempanelment
                 using (SqlDataAdapter SDA = new SqlDataAdapter(lmasqlComm))
                 {
                     SDA.SelectCommand.CommandTimeout = 600;
-                    dataTable = new DataTable();
                     SDA.Fill(dataTable);
 
                     foreach (DataRow dr in dataTable.Rows)
