@@ -57,7 +57,7 @@ namespace EmpanelmentDempanelment
             ht.Add("@RequestUri", HttpContext.Current.Request.Url.ToString());
             ht.Add("@RequestMessage", json);
 
-            int logenrty = dAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", ht);
+            int logEntry = dAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", ht);
 
             var claimnum = req.claimNo;
             RespStructure empdempres = new RespStructure();
@@ -71,10 +71,10 @@ namespace EmpanelmentDempanelment
             ht.Clear();
             ht.Add("@RequestUri", getClaimInfoUri);
             ht.Add("@RequestMessage", "");
-            int logenrty1 = dAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", ht);
+            int claimLogEntry = dAL.execute_sprc_with_return("sp_TPA_InsertServiceLog", ht);
 
             ht.Clear();
-            ht.Add("@Id", logenrty1);
+            ht.Add("@Id", claimLogEntry);
             ht.Add("@ResMessage", claimResponse);
             dAL.execute_sprc("SP_UpdateLogs", ht);
 
@@ -213,12 +213,12 @@ namespace EmpanelmentDempanelment
                 var maxDate = dates.Cast<DateTime?>().Max();
                 string formattedMaxDate = maxDate?.ToString("dd/MM/yyyy HH:mm:ss");
 
-                foreach (var claimfoolowuptime in getclaimres.claimDetail.claimFollowUp)
+                foreach (var followup in getclaimres.claimDetail.claimFollowUp)
                 {
-                    if (claimfoolowuptime.followUpTime== formattedMaxDate)
+                    if (followup.followUpTime== formattedMaxDate)
                     {
-                         statusid = claimfoolowuptime.followUpStatusCode;
-                        remark = claimfoolowuptime.followUpDescription.ToString();
+                         statusid = followup.followUpStatusCode;
+                        remark = followup.followUpDescription.ToString();
                     }
                 
                 }
@@ -232,7 +232,7 @@ namespace EmpanelmentDempanelment
                 convertDateTime(dischargeDate, final_discharge_time, ref convertedDate);
                 empdempres.dateOfDischarge = convertedDate;
               
-                dataSet = coverdetail(statusid);
+                dataSet = getLetterCode(statusid);
                 if (dataSet.Tables[0].Rows.Count > 0)
                 {
                     lettercode = dataSet.Tables[0].Rows[0]["LetterCode"].ToString();
@@ -258,7 +258,7 @@ namespace EmpanelmentDempanelment
 
 
 
-                mediBuddyRef(statusid, ref filterDesc, ref bancsDesc, ref filterCode);// bancs statis codes
+                mediBuddyRef(statusid, ref filterDesc, ref bancsDesc, ref filterCode);// bancs status codes
 
                 if (statusid == "IA" || statusid == "DA" || statusid == "RA" || statusid == "CD" || statusid == "HD" || statusid == "Z" || statusid == "I" || statusid == "RH")
                 {
@@ -288,27 +288,27 @@ namespace EmpanelmentDempanelment
                     empdempres.transactionAmount = 0.0;
                     empdempres.approvedAmt = "0";
                 }
-                string json1 = new JavaScriptSerializer().Serialize(empdempres);
+                string responseJson = new JavaScriptSerializer().Serialize(empdempres);
                 ht.Clear();
-                ht.Add("@Id", logenrty);
-                ht.Add("@ResMessage", json1);
+                ht.Add("@Id", logEntry);
+                ht.Add("@ResMessage", responseJson);
                 dAL.execute_sprc("SP_UpdateLogs", ht);
-                returnMessage = WebOperationContext.Current.CreateTextResponse(json1,
+                returnMessage = WebOperationContext.Current.CreateTextResponse(responseJson,
                                "application/json; charset=utf-8",
                                Encoding.UTF8);
             }
             else
             {
-                string json1 = "{\r\n" +
+                string responseJson = "{\r\n" +
                                "\"responseMessage\" : \"Claim Not found\"\r\n" +
                                "}";
-                returnMessage = WebOperationContext.Current.CreateTextResponse(json1,
+                returnMessage = WebOperationContext.Current.CreateTextResponse(responseJson,
                               "application/json; charset=utf-8",
                               Encoding.UTF8);
 
                 ht.Clear();
-                ht.Add("@Id", logenrty);
-                ht.Add("@ResMessage", json1);
+                ht.Add("@Id", logEntry);
+                ht.Add("@ResMessage", responseJson);
                 dAL.execute_sprc("SP_UpdateLogs", ht);
             }
             return returnMessage;
@@ -375,10 +375,10 @@ namespace EmpanelmentDempanelment
             }
         }
 
-        public DataSet coverdetail(string cover)
+        public DataSet getLetterCode(string statusCode)
         {
             ht.Clear();
-            ht.Add("@cover", cover);
+            ht.Add("@cover", statusCode);
             dataSet = dAL.GetDataSetForPrc("SP_GetLetterCode", ht);
             return dataSet;
         }
