@@ -8,7 +8,6 @@ namespace EmpanelmentDempanelment
     public class Omnidocs
     {
         private OmnidocssearchdReq omnidocssearchdReq = new OmnidocssearchdReq();
-        private OmnidocsRes omnidocsRes = new OmnidocsRes();
         private OmnidocsDownloadReq OmnidocsDownloadReq = new OmnidocsDownloadReq();
         private string OmnidocsSearchReq = string.Empty;
         private string OmnidocsSearchRes = string.Empty;
@@ -19,8 +18,6 @@ namespace EmpanelmentDempanelment
         public void OmnidocsSearch(string claimnumber, string medibudyid, string documentid, ref OmnidocsDownloadRes OmnidocsDownloadRes, ref OmnidocsRes omnidocsRes)
         {
             omnidocssearchdReq.Metadata = new Metadata();
-            Metadata metadata = new Metadata();
-            metadata.Sender = new Sender();
             Sender sender = new Sender();
             sender.LogicalID = "ESB";
             sender.TaskID = "CLAIM";
@@ -52,7 +49,7 @@ namespace EmpanelmentDempanelment
             omnidocssearchdReq.SearchOperator = "and";
             omnidocssearchdReq.SearchRequest.Add(searchRequest);
             OmnidocsSearchReq = new JavaScriptSerializer().Serialize(omnidocssearchdReq);
-            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsSearchURL"].ToString(), OmnidocsSearchReq, ref OmnidocsSearchRes);
+            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsSearchURL"], OmnidocsSearchReq, ref OmnidocsSearchRes);
             omnidocsRes = new JavaScriptSerializer().Deserialize<OmnidocsRes>(OmnidocsSearchRes);
             if (omnidocsRes.SearchResponse[0].Error[0].Code == "0" && omnidocsRes.SearchResponse[0].Error[0].Description == "SUCCESS")
             {
@@ -72,7 +69,7 @@ namespace EmpanelmentDempanelment
             OmnidocsDownloadReq.SourceSystemName = "ESB";
             OmnidocsDownloadReq.Identifier = "ByteArray";
             omnidocReqDownload = new JavaScriptSerializer().Serialize(OmnidocsDownloadReq);
-            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsDownloadURL"].ToString(), omnidocReqDownload, ref onmnidocResDownload);
+            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsDownloadURL"], omnidocReqDownload, ref onmnidocResDownload);
             return onmnidocResDownload;
         }
     }
