@@ -12,10 +12,10 @@ namespace EmpanelmentDempanelment
         private string OmnidocsSearchReq = string.Empty;
         private string OmnidocsSearchRes = string.Empty;
         private string omnidocReqDownload = string.Empty;
-        private string onmnidocResDownload = string.Empty;
+        private string omnidocResDownload = string.Empty;
 
         APIRequest APIRequest = new APIRequest();
-        public void OmnidocsSearch(string claimnumber, string medibudyid, string documentid, ref OmnidocsDownloadRes OmnidocsDownloadRes, ref OmnidocsRes omnidocsRes)
+        public void OmnidocsSearch(string claimnumber, string medibuddyid, string documentid, ref OmnidocsDownloadRes OmnidocsDownloadRes, ref OmnidocsRes omnidocsRes)
         {
             omnidocssearchdReq.Metadata = new Metadata();
             Sender sender = new Sender();
@@ -53,8 +53,8 @@ namespace EmpanelmentDempanelment
             omnidocsRes = new JavaScriptSerializer().Deserialize<OmnidocsRes>(OmnidocsSearchRes);
             if (omnidocsRes.SearchResponse[0].Error[0].Code == "0" && omnidocsRes.SearchResponse[0].Error[0].Description == "SUCCESS")
             {
-                onmnidocResDownload = omnidocsDownload(omnidocsRes);
-                OmnidocsDownloadRes = new JavaScriptSerializer().Deserialize<OmnidocsDownloadRes>(onmnidocResDownload);
+                omnidocResDownload = omnidocsDownload(omnidocsRes);
+                OmnidocsDownloadRes = new JavaScriptSerializer().Deserialize<OmnidocsDownloadRes>(omnidocResDownload);
             }
         }
 
@@ -69,8 +69,8 @@ namespace EmpanelmentDempanelment
             OmnidocsDownloadReq.SourceSystemName = "ESB";
             OmnidocsDownloadReq.Identifier = "ByteArray";
             omnidocReqDownload = new JavaScriptSerializer().Serialize(OmnidocsDownloadReq);
-            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsDownloadURL"], omnidocReqDownload, ref onmnidocResDownload);
-            return onmnidocResDownload;
+            APIRequest.Omnidocscall(ConfigurationManager.AppSettings["OmnidocsDownloadURL"], omnidocReqDownload, ref omnidocResDownload);
+            return omnidocResDownload;
         }
     }
 
